@@ -1,0 +1,121 @@
+using System.Collections;
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+using GalraRix.Maui.Services.Startup;
+
+namespace GalraRix.Maui.ViewModels;
+
+/// <summary>
+/// ViewModel for the Main web page
+/// </summary>
+public class MainViewModel : BaseViewModel
+{
+    readonly ILogger<MainViewModel> _logger;
+    readonly WebHostService _webHostService;
+
+    public CookieContainer CookieContainer { get; set; }
+
+    private string? _url;
+    public string Url
+    {
+        get
+        {
+            // The tenant URI is resolved lazily on first read and cached; a later set replaces it.
+            if (_url is null)
+            {
+                _url = _webHostService.GetGalraRixUri().AbsoluteUri;
+            }
+            return _url;
+        }
+        set
+        {
+            SetProperty(ref _url, value);
+        }
+    }
+    private bool _refreshing;
+
+    public bool IsRefreshing
+    {
+        get
+        {
+            return _refreshing;
+        }
+        set
+        {
+            SetProperty(ref _refreshing, value);
+        }
+    }
+
+    public Command RefreshCommand { get; }
+
+    /// <summary>
+    /// Contructor for MainViewModel
+    /// </summary>
+    /// <param name="webHostService"></param>
+    /// <param name="logger"></param>
+    public MainViewModel(WebHostService webHostService, ILogger<MainViewModel> logger) : base(logger)
+    {
+        RefreshCommand = new Command(ExcuteRefreshCommand);
+
+        _webHostService = webHostService;
+        _logger = logger;
+
+        //Set this to prevent duplicate cookie entries
+        CookieContainer = new CookieContainer();
+    }
+
+    void ExcuteRefreshCommand(object obj)
+    {
+        try
+        {
+            // A null parameter does nothing, but IsRefreshing is still cleared in finally so the
+            // spinner stops.
+            if (obj is null)
+            {
+                return;
+            }
+            // Any non-WebView parameter throws here and is only logged.
+            WebView web = (WebView)obj;
+            web.Reload();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, nameof(ExcuteRefreshCommand));
+        }
+        finally
+        {
+            IsRefreshing = false;
+        }
+    }
+
+    /// <summary>
+    /// Get all cookies from the CookieContainer, for manual authentication
+    /// </summary>
+    /// <returns></returns>
+    public IEnumerable<Cookie> GetAllCookies()
+    {
+        List<Cookie> cookieCollection = [];
+        // CookieContainer exposes no way to list every cookie, so this reads its private fields by
+        // reflection. If the runtime renames m_domainTable or m_list, these lookups return null
+        // and the method fails.
+        FieldInfo? fieldInfo = CookieContainer.GetType().GetField("m_domainTable", BindingFlags.Instance | BindingFlags.NonPublic);
+        Debug.Assert(fieldInfo is not null);
+        object domains = fieldInfo.GetValue(CookieContainer);
+        // The outer field holds an object whose own m_domainTable field is the dictionary keyed by
+        // domain.
+        FieldInfo field = domains.GetType().GetField("m_domainTable", BindingFlags.Instance | BindingFlags.NonPublic);
+        Debug.Assert(field is not null);
+        IDictionary dictionary = (IDictionary)field.GetValue(domains);
+        // Each value wraps a list of Cookie objects for one domain; all are flattened into one
+        // list, so an empty container returns an empty list.
+        foreach (object value in dictionary.Values)
+        {
+            FieldInfo listFieldInfo = value.GetType().GetField("m_list", BindingFlags.Instance | BindingFlags.NonPublic);
+            IList? cookies = listFieldInfo.GetValue(value) as IList;
+            Debug.Assert(cookies is not null);
+            cookieCollection.AddRange(cookies.Cast<Cookie>());
+        }
+        return cookieCollection;
+    }
+}
