@@ -1,10 +1,7 @@
-using Android.Runtime;
 using Android.Webkit;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Platform;
 using Microsoft.Maui.Devices;
-using Android.OS;
-using Android.Content;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Handlers;

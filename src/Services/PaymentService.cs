@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using Microsoft.Extensions.Logging;
 using Plugin.InAppBilling;
 using System.Net;

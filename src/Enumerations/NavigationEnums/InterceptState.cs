@@ -1,0 +1,8 @@
+namespace GalraRix.Maui.Enumerations.NavigationEnums;
+
+public enum InterceptState
+{
+    NotIntercepted,
+    Intercepted,
+    PaymentIntercepted
+}

@@ -1,0 +1,6 @@
+namespace GalraRix.Maui.Enumerations;
+
+public enum WebEnvironment
+{
+    Production
+}

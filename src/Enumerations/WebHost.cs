@@ -1,0 +1,7 @@
+namespace GalraRix.Maui.Enumerations;
+
+public enum WebHost
+{
+    GalraRix,
+    SingleSignOn
+}

@@ -1,0 +1,2 @@
+global using Microsoft.Extensions.Logging;
+global using NavigationEnums = GalraRix.Maui.Enumerations.NavigationEnums;
