@@ -17,6 +17,8 @@ public static class MauiProgram
             .UseMauiApp<App>()
             .UseMauiCommunityToolkit();
 
+        builder.Logging.AddDebug();
+
         builder.Services.AddSingleton<WebHostService>();
         builder.Services.AddSingleton<PaymentService>();
         builder.Services.AddSingleton<NotificationService>();

@@ -108,7 +108,7 @@ public class WebHostService
     {
         return new Dictionary<WebHost, Uri>
         {
-            { WebHost.GalraRix, new Uri("https://www.rental-portal.example/") },
+            { WebHost.GalraRix, new Uri(Environment.GetEnvironmentVariable("GALRARIX_WEB_URI") ?? "https://www.rental-portal.example/") },
             { WebHost.SingleSignOn, new Uri("https://login.identity-portal.example/") }
         };
     }
