@@ -1,5 +1,8 @@
 using CommunityToolkit.Maui.Behaviors;
+using GalraRix.Maui.Models;
+using GalraRix.Maui.Services;
 using GalraRix.Maui.Services.NavigationIntercepts;
+using GalraRix.Maui.ViewModels;
 using GalraRix.Maui.Views;
 using GalraRix.Stubs;
 using Plugin.InAppBilling;
@@ -175,5 +178,47 @@ public class AppTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         await tracking.WithdrawTrackingConsent(browser);
         Assert.Contains("r=y:f=y:t=n", _phone.Scripts[^1]);
+    }
+
+    [Fact]
+    public void OnlyTheSignUpRedirectWithAppPayIsThePaymentsToIntercept()
+    {
+        Start();
+        var payment = _app.Services.GetRequiredService<PaymentService>();
+
+        // Not intercepted, the navigation hides the overlay before the page has loaded.
+        var lines = Step(() => _phone.Go(Site + "Rentals/Search"));
+        Assert.True(lines.IndexOf("script raises HidePageLoading") < lines.IndexOf($"navigated {Site}Rentals/Search"));
+
+        Assert.False(payment.CanIntercept(new ParsedUri(Site + "Rentals/IREProfile/SubscriptionSignUpRedirect")));
+        Assert.True(payment.CanIntercept(new ParsedUri(Site + "Rentals/IREProfile/SubscriptionSignUpRedirect?appPay=pro")));
+    }
+
+    [Fact]
+    public void AnOwnedPurchaseIsHandedOnOnlyForItsOwnProduct()
+    {
+        Start();
+        _phone.SignIn(site.Website.Address);
+        CrossInAppBilling.Current.Pays = true;
+
+        _phone.Go(Site + "Rentals/IREProfile?appPay=plus");
+        _phone.Go(Site + "Rentals/IREProfile?appPay=ultimate");
+        _phone.Go(Site + "Rentals/IREProfile?appPay=ultimate");
+
+        var payments = site.Website.Payments.TakeLast(3).ToList();
+        Assert.Equal(["plus", "ultimate", "ultimate"], payments.Select(p => p.Payload));
+        Assert.Equal(payments[1].Token, payments[2].Token);
+    }
+
+    [Fact]
+    public void GetAllCookiesListsTheWebViewsCookies()
+    {
+        Start();
+        _phone.SignIn(site.Website.Address);
+        _phone.Go(Site + "Rentals/Search");
+
+        var cookies = _app.Services.GetRequiredService<MainViewModel>().GetAllCookies();
+
+        Assert.Contains(cookies, cookie => cookie.Name == "GalraRix-Web-AuthCookie" && cookie.Domain == site.Website.Address.Host);
     }
 }

@@ -40,14 +40,14 @@ public class PaymentService : BaseInterceptService
     }
 
     /// <summary>
-    /// Any path other than the subscription sign-up redirect is always intercepted. That redirect
-    /// path is intercepted only when it carries an "appPay" value.
+    /// Only the subscription sign-up redirect path is intercepted, and only when it carries an
+    /// "appPay" value.
     /// </summary>
     public override bool CanIntercept(ParsedUri requestUri)
     {
 
         if (!requestUri.Uri.AbsolutePath.Contains("IREProfile/SubscriptionSignUpRedirect"))
-            return true;
+            return false;
 
         if (requestUri.QueryParameters[payNowQueryParameterName] == null)
             return false;
@@ -416,14 +416,13 @@ public class PaymentService : BaseInterceptService
 
             var purchases = await billing.GetPurchasesAsync(ItemType.InAppPurchase);
 
-            // An owned but unconsumed purchase is returned in place of buying again, because the
-            // store rejects a second purchase of an unconsumed in-app item. The loop checks every
-            // owned purchase, not only the one matching productId.
+            // An owned but unconsumed purchase of productId is returned in place of buying again,
+            // because the store rejects a second purchase of an unconsumed in-app item.
             if (purchases.Any(p => p.ProductId == productId))
             {
 
                 //check if already purchased.
-                foreach (var purchase in purchases)
+                foreach (var purchase in purchases.Where(p => p.ProductId == productId))
                 {
                     if (purchase != null && purchase.ConsumptionState == ConsumptionState.NoYetConsumed)
                     {

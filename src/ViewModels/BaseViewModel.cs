@@ -10,10 +10,7 @@ public abstract class BaseViewModel : INotifyPropertyChanged
 {
     protected BaseViewModel(ILogger logger)
     {
-        Logger = logger;
     }
-
-    protected ILogger Logger { get; }
 
     public event PropertyChangedEventHandler? PropertyChanged;
 

@@ -101,20 +101,16 @@ public class MainViewModel : BaseViewModel
         // and the method fails.
         FieldInfo? fieldInfo = CookieContainer.GetType().GetField("m_domainTable", BindingFlags.Instance | BindingFlags.NonPublic);
         Debug.Assert(fieldInfo is not null);
-        object domains = fieldInfo.GetValue(CookieContainer);
-        // The outer field holds an object whose own m_domainTable field is the dictionary keyed by
-        // domain.
-        FieldInfo field = domains.GetType().GetField("m_domainTable", BindingFlags.Instance | BindingFlags.NonPublic);
-        Debug.Assert(field is not null);
-        IDictionary dictionary = (IDictionary)field.GetValue(domains);
-        // Each value wraps a list of Cookie objects for one domain; all are flattened into one
-        // list, so an empty container returns an empty list.
+        // The field holds the dictionary keyed by domain.
+        IDictionary dictionary = (IDictionary)fieldInfo.GetValue(CookieContainer);
+        // Each value holds, for one domain, a list of CookieCollections keyed by path; all are
+        // flattened into one list, so an empty container returns an empty list.
         foreach (object value in dictionary.Values)
         {
             FieldInfo listFieldInfo = value.GetType().GetField("m_list", BindingFlags.Instance | BindingFlags.NonPublic);
-            IList? cookies = listFieldInfo.GetValue(value) as IList;
+            IDictionary? cookies = listFieldInfo.GetValue(value) as IDictionary;
             Debug.Assert(cookies is not null);
-            cookieCollection.AddRange(cookies.Cast<Cookie>());
+            cookieCollection.AddRange(cookies.Values.Cast<CookieCollection>().SelectMany(collection => collection));
         }
         return cookieCollection;
     }
