@@ -1,19 +1,22 @@
 // Stand-in for the phone, the app's host here: MAUI's WebView handler on the stand-in Android web view,
 // the system browser (Launcher's default), the page's location request, the back button, pull to
-// refresh and the phone's log of the app's warnings and errors. It says a line for each thing it does.
+// refresh, the phone's log of the app's warnings and errors, and its device info (Android). It says a
+// line for each thing it does.
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Acornima;
 using Android.Webkit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
 using WebView = Microsoft.Maui.Controls.WebView;
 
 namespace GalraRix.Stubs;
 
-public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.ICallback, ILoggerProvider, ILogger
+public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.ICallback, ILoggerProvider, ILogger, IDeviceInfo
 {
     readonly PhoneLoop _loop = new();
     readonly Action<string> _print;
@@ -35,6 +38,7 @@ public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.IC
         _print = print;
         DispatcherProvider.SetCurrent(_loop);
         typeof(Launcher).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [this]);
+        typeof(DeviceInfo).GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [this]);
     }
 
     /// <summary>
@@ -173,6 +177,17 @@ public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.IC
     void Evaluate(EvaluateJavaScriptAsyncRequest request)
     {
         Scripts.Add(request.Script);
+        try
+        {
+            new Parser().ParseScript(request.Script);
+        }
+        catch (SyntaxErrorException e)
+        {
+            // As Android's web view, a script that does not parse does not run, and answers null.
+            Say($"script fails: {e.Message}");
+            request.SetResult(null!);
+            return;
+        }
         var raised = Regex.Match(request.Script, @"new Event\(\\*'(\w+)");
         Say(raised.Success ? $"script raises {raised.Groups[1].Value}" : $"script {FirstStatement(request.Script)}");
         request.SetResult(null!);
@@ -220,6 +235,22 @@ public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.IC
     {
         Say($"location {(allow ? "allowed" : "denied")} to {origin}{(retain ? ", retained" : "")}");
     }
+
+    string IDeviceInfo.Model => "stand-in";
+
+    string IDeviceInfo.Manufacturer => "stand-in";
+
+    string IDeviceInfo.Name => "stand-in";
+
+    string IDeviceInfo.VersionString => "14";
+
+    Version IDeviceInfo.Version => new(14, 0);
+
+    DevicePlatform IDeviceInfo.Platform => DevicePlatform.Android;
+
+    DeviceIdiom IDeviceInfo.Idiom => DeviceIdiom.Phone;
+
+    DeviceType IDeviceInfo.DeviceType => DeviceType.Virtual;
 
     ILogger ILoggerProvider.CreateLogger(string categoryName) => this;
 

@@ -84,7 +84,7 @@ public class AppTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         _phone.Go(Site + "Rentals/IREProfile");
         Assert.Contains("a[href*=\"paynow=\"]", _phone.Scripts[^2]);
-        Assert.Contains($"anchor.href = \\'{Site}Rentals/IREProfile?\\'", _phone.Scripts[^2]);
+        Assert.Contains($"anchor.href = '{Site}Rentals/IREProfile?'", _phone.Scripts[^2]);
 
         var setup = Site + "Rentals/Register/SetupPreferences";
         var lines = Step(() => _phone.Go(setup));
@@ -175,6 +175,7 @@ public class AppTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         await tracking.GrantTrackingConsent(browser);
         Assert.Contains("r=y:f=y:t=y", _phone.Scripts[^1]);
+        Assert.DoesNotContain(_phone.Lines, line => line.StartsWith("script fails"));
 
         await tracking.WithdrawTrackingConsent(browser);
         Assert.Contains("r=y:f=y:t=n", _phone.Scripts[^1]);

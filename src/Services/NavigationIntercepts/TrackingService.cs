@@ -42,8 +42,8 @@ public class TrackingService
             : "\r\n                    Utilities.SetCookie('.AspNet.Consent', 'yes');\r\n                    Utilities.SetCookie('.AspNet.Consent.Items', 'r=y:f=y:t=n');\r\n                ";
 
         var escapedScript = script
-         .Replace("\r", "\\r")
-         .Replace("\n", "\\n");
+         .Replace("\r", " ")
+         .Replace("\n", " ");
         
         try
         {
