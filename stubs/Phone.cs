@@ -188,15 +188,15 @@ public sealed class Phone : WebViewHandler, ILauncher, GeolocationPermissions.IC
             request.SetResult(null!);
             return;
         }
-        var raised = Regex.Match(request.Script, @"new Event\(\\*'(\w+)");
+        var raised = Regex.Match(request.Script, @"new Event\('(\w+)");
         Say(raised.Success ? $"script raises {raised.Groups[1].Value}" : $"script {FirstStatement(request.Script)}");
         request.SetResult(null!);
     }
 
     static string FirstStatement(string script)
     {
-        return Regex.Split(script, @"\\r|\\n|\r|\n")
-            .Select(line => line.Trim().Replace("\\'", "'"))
+        return Regex.Split(script, @"\r|\n")
+            .Select(line => line.Trim())
             .First(line => line.Length > 0 && !line.StartsWith("try") && line != "(function() {");
     }
 
