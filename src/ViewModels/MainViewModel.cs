@@ -50,13 +50,13 @@ public class MainViewModel : BaseViewModel
     public Command RefreshCommand { get; }
 
     /// <summary>
-    /// Contructor for MainViewModel
+    /// Constructor for MainViewModel
     /// </summary>
     /// <param name="webHostService"></param>
     /// <param name="logger"></param>
     public MainViewModel(WebHostService webHostService, ILogger<MainViewModel> logger) : base(logger)
     {
-        RefreshCommand = new Command(ExcuteRefreshCommand);
+        RefreshCommand = new Command(ExecuteRefreshCommand);
 
         _webHostService = webHostService;
         _logger = logger;
@@ -65,7 +65,7 @@ public class MainViewModel : BaseViewModel
         CookieContainer = new CookieContainer();
     }
 
-    void ExcuteRefreshCommand(object obj)
+    void ExecuteRefreshCommand(object obj)
     {
         try
         {
@@ -81,7 +81,7 @@ public class MainViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, nameof(ExcuteRefreshCommand));
+            _logger.LogError(ex, nameof(ExecuteRefreshCommand));
         }
         finally
         {
