@@ -41,13 +41,13 @@ public class TrackingService
         var script = grantConsent ? "\r\n                    Utilities.SetCookie('.AspNet.Consent', 'yes');\r\n                    Utilities.SetCookie('.AspNet.Consent.Items', 'r=y:f=y:t=y');\r\n                "
             : "\r\n                    Utilities.SetCookie('.AspNet.Consent', 'yes');\r\n                    Utilities.SetCookie('.AspNet.Consent.Items', 'r=y:f=y:t=n');\r\n                ";
 
-        var escapedScript = script
+        var singleLineScript = script
          .Replace("\r", " ")
          .Replace("\n", " ");
         
         try
         {
-            return await view.EvaluateJavaScriptAsync(escapedScript);
+            return await view.EvaluateJavaScriptAsync(singleLineScript);
         }
         catch (Exception e)
         {
