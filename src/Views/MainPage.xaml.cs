@@ -176,20 +176,18 @@ public partial class MainPage : ContentPage
 
     async Task HandlePaymentAsync(object sender, WebNavigatingEventArgs e)
     {
+        try
         {
-            try
-            {
-                var parsedUri = new ParsedUri(e.Url);
-                await _paymentService.PurchaseAndUpgradeIreProfile(sender, e, this, Browser, parsedUri);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "HandlePaymentAsync - Error has occured");
-            }
-            finally
-            {
-                await _loadingScreenService.HideLoadingScreen(Browser);
-            }
+            var parsedUri = new ParsedUri(e.Url);
+            await _paymentService.PurchaseAndUpgradeIreProfile(sender, e, this, Browser, parsedUri);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "HandlePaymentAsync - Error has occured");
+        }
+        finally
+        {
+            await _loadingScreenService.HideLoadingScreen(Browser);
         }
     }
 
