@@ -89,6 +89,8 @@ public class PaymentService : BaseInterceptService
                 return false;
             }
 
+            StringContent request = null;
+
             // The website session cookie is read from the WebView and replayed on the app's own
             // HttpClient. Without it the access check cannot identify the user.
             var cookieValue = WebViewCookieHelper.GetCookie(e.Url, galraRixWebCookie);
@@ -103,15 +105,17 @@ public class PaymentService : BaseInterceptService
 
             var redirectRoute = webUri + "Rentals/IREProfile";
 
-            var request = new StringContent(JsonSerializer.Serialize(accessCheck), Encoding.UTF8, "application/json");
+            request = new StringContent(JsonSerializer.Serialize(accessCheck), Encoding.UTF8, "application/json");
 
             var cookieContainer = new CookieContainer();
-            cookieContainer.Add(_webHostService.GetGalraRixUri(), new Cookie(galraRixWebCookie, cookieValue));
+            cookieContainer.Add(new Uri(_webHostService.GetGalraRixUri().AbsoluteUri ?? ""), new Cookie(galraRixWebCookie, cookieValue ?? ""));
             var httpClient = new HttpClient(new HttpClientHandler { CookieContainer = cookieContainer, UseCookies = true });
 
             var accessCheckResponse = await httpClient.PostAsync(redirectRoute + "/AccessCheck", request);
 
             var accessCheckResponseJson = await accessCheckResponse.Content.ReadAsStringAsync();
+
+            Guid userId = Guid.Empty;
 
             // if they are not logged in, we get a peaceful return of HTML.
             if (accessCheckResponseJson.IndexOf("<html", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -133,7 +137,7 @@ public class PaymentService : BaseInterceptService
 
 
             // we can assume that some business rules are done.
-            Guid.TryParse(accessCheckResponseObj.Message, out var userId);
+            Guid.TryParse(accessCheckResponseObj.Message, out userId);
 
             if (userId == Guid.Empty)
             {
